@@ -120,7 +120,7 @@ public sealed class LauncherForm : Form
         // Progress bar track
         int barY = H - 56;
         int barW = W - 80;
-        int filled = (int)(barW * Math.Clamp(_progress, 0f, 1f));
+        int filled = (int)(barW * Math.Max(0f, Math.Min(_progress, 1f)));
 
         using (var trackBrush = new SolidBrush(TrackColor))
             g.FillRectangle(trackBrush, barL, barY, barW, BarH);
@@ -344,7 +344,6 @@ internal static class Program
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.Run(new LauncherForm());
     }
 }
@@ -369,8 +368,9 @@ public class VersionManifest
 // ============================================================
 public static class UpdateManager
 {
-    // Release manifest location
-    public const string ManifestUrl = "https://launcher-assets.example/releases/version.json";
+    // Release manifest location; PELVETEC_MANIFEST_URL, when set, points it elsewhere
+    public static readonly string ManifestUrl = Environment.GetEnvironmentVariable("PELVETEC_MANIFEST_URL")
+        ?? "https://launcher-assets.example/releases/version.json";
 
     static readonly string InstallRoot = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -410,15 +410,15 @@ public static class UpdateManager
         response.EnsureSuccessStatusCode();
 
         long total = response.Content.Headers.ContentLength ?? -1L;
-        await using var src = await response.Content.ReadAsStreamAsync(ct);
-        await using var dest = File.Create(localZip);
+        using var src = await response.Content.ReadAsStreamAsync();
+        using var dest = File.Create(localZip);
 
         var buffer = new byte[81920];
         long downloaded = 0;
         int read;
-        while ((read = await src.ReadAsync(buffer, ct)) > 0)
+        while ((read = await src.ReadAsync(buffer, 0, buffer.Length, ct)) > 0)
         {
-            await dest.WriteAsync(buffer.AsMemory(0, read), ct);
+            await dest.WriteAsync(buffer, 0, read, ct);
             downloaded += read;
             progress.Report((downloaded, total));
         }
