@@ -18,7 +18,6 @@ public sealed class LauncherTests : IDisposable
     readonly string _data = Path.Combine(Path.GetTempPath(), "pelvetec-" + Guid.NewGuid().ToString("N"));
     readonly int _port = FreePort();
     readonly HttpListener _server = new();
-    readonly Dictionary<string, (int status, byte[] body)> _served = new();
     readonly List<string> _asked = new();
 
     string Root => Path.Combine(_data, "RallaNia", "LightningLynk");
@@ -116,8 +115,11 @@ public sealed class LauncherTests : IDisposable
 
     void Serve(string manifest, byte[]? zip)
     {
-        _served["/version.json"] = (200, Encoding.UTF8.GetBytes(manifest));
-        _served["/app.zip"] = zip is null ? (404, Array.Empty<byte>()) : (200, zip);
+        var served = new Dictionary<string, (int status, byte[] body)>
+        {
+            ["/version.json"] = (200, Encoding.UTF8.GetBytes(manifest)),
+            ["/app.zip"] = zip is null ? (404, Array.Empty<byte>()) : (200, zip),
+        };
         _server.Prefixes.Add(Url(""));
         _server.Start();
         Task.Run(async () =>
@@ -127,7 +129,7 @@ public sealed class LauncherTests : IDisposable
                 var ctx = await _server.GetContextAsync();
                 string path = ctx.Request.Url.AbsolutePath;
                 lock (_asked) _asked.Add(path);
-                var (status, body) = _served.TryGetValue(path, out var s) ? s : (404, Array.Empty<byte>());
+                var (status, body) = served.TryGetValue(path, out var s) ? s : (404, Array.Empty<byte>());
                 ctx.Response.StatusCode = status;
                 ctx.Response.ContentLength64 = body.Length;
                 ctx.Response.OutputStream.Write(body, 0, body.Length);
