@@ -402,6 +402,10 @@ public static class UpdateManager
     {
         Directory.CreateDirectory(DownloadCache);
 
+        // A manifest fetched over https hands on no package over plain http
+        if (new Uri(ManifestUrl).Scheme == Uri.UriSchemeHttps && new Uri(zipUrl).Scheme != Uri.UriSchemeHttps)
+            throw new InvalidOperationException($"Package address is not https: {zipUrl}");
+
         // File name taken from the URL path
         string fileName = Path.GetFileName(new Uri(zipUrl).LocalPath);
         string localZip = Path.Combine(DownloadCache, fileName);
@@ -428,11 +432,17 @@ public static class UpdateManager
 
     public static void ExtractUpdate(string zipPath)
     {
+        // Extracted beside the app folder first, so a bad zip leaves the installed app in place
+        string staging = AppDir + ".new";
+        if (Directory.Exists(staging))
+            Directory.Delete(staging, recursive: true);
+
+        Directory.CreateDirectory(staging);
+        ZipFile.ExtractToDirectory(zipPath, staging);
+
         if (Directory.Exists(AppDir))
             Directory.Delete(AppDir, recursive: true);
-
-        Directory.CreateDirectory(AppDir);
-        ZipFile.ExtractToDirectory(zipPath, AppDir);
+        Directory.Move(staging, AppDir);
     }
 
     public static void WriteInstalledVersion(string version)

@@ -64,11 +64,13 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(new[] { "/version.json" }, _asked);
     }
 
-    [Fact]
-    public void DownloadFails_KeepsVersionAndStartsInstalledApp()
+    [Theory]
+    [InlineData(null)]          // the zip is not found
+    [InlineData("not a zip")]   // the zip is corrupt
+    public void DownloadOrExtractFails_KeepsInstalledAppAndStartsIt(string? zip)
     {
         Install("1.0.0");
-        Serve(Manifest("2.0.0"), zip: null);
+        Serve(Manifest("2.0.0"), zip is null ? null : Encoding.UTF8.GetBytes(zip));
         Assert.True(RunLauncher());
         Assert.Equal("1.0.0", File.ReadAllText(VersionFile));
         Assert.Contains("/app.zip", _asked);
