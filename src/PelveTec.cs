@@ -104,42 +104,37 @@ public sealed class LauncherForm : Form
 
 
         // Status text 
-        int sx = 40;
-        int sy1 = StatusY;
-        int sy2 = StatusY + 18;
-        int barL = 40;
-
         using var statusBrush = new SolidBrush(_hasError ? ErrorRed : TextPrimary);
-        g.DrawString(_statusLine1, FontStatus, statusBrush, new PointF(sx, sy1));
+        g.DrawString(_statusLine1, FontStatus, statusBrush, new PointF(BarLeft, StatusY));
         if (_statusLine2.Length > 0)
         {
             using var sub = new SolidBrush(TextDim);
-            g.DrawString(_statusLine2, FontStatus, sub, new PointF(sx, sy2));
+            g.DrawString(_statusLine2, FontStatus, sub, new PointF(BarLeft, StatusY + 18));
         }
 
         // Progress bar track
-        int barY = H - 56;
-        int barW = W - 80;
+        int barY = H - BarBottom - BarH;
+        int barW = W - 2 * BarLeft;
         int filled = (int)(barW * Math.Max(0f, Math.Min(_progress, 1f)));
 
         using (var trackBrush = new SolidBrush(TrackColor))
-            g.FillRectangle(trackBrush, barL, barY, barW, BarH);
+            g.FillRectangle(trackBrush, BarLeft, barY, barW, BarH);
 
-        using var trackBorder = new Pen(Color.FromArgb(barL, 0, 180, 220), 1f);
-        g.DrawRectangle(trackBorder, barL, barY, barW, BarH);
+        using var trackBorder = new Pen(Color.FromArgb(40, 0, 180, 220), 1f);
+        g.DrawRectangle(trackBorder, BarLeft, barY, barW, BarH);
 
         if (filled > 0)
         {
             // Gradient fill
             using var fillBrush = new System.Drawing.Drawing2D.LinearGradientBrush(
-                new Rectangle(barL, barY, Math.Max(1, filled), BarH),
+                new Rectangle(BarLeft, barY, Math.Max(1, filled), BarH),
                 Color.FromArgb(0, 150, 180),
                 Cyan,
                 System.Drawing.Drawing2D.LinearGradientMode.Horizontal);
-            g.FillRectangle(fillBrush, barL, barY, filled, BarH);
+            g.FillRectangle(fillBrush, BarLeft, barY, filled, BarH);
 
             // Glow sweep
-            float sweepX = 40f + (filled * _glowOffset);
+            float sweepX = BarLeft + filled * _glowOffset;
             int glowW = 60;
             int glowH = 14;
             var glowRect = new RectangleF(sweepX - glowW / 2f, barY - 3, glowW, glowH);
@@ -165,13 +160,13 @@ public sealed class LauncherForm : Form
 
             // Clip glow to the filled part of the bar
             var currentClip = g.Clip;
-            g.SetClip(new Rectangle(barL, barY - 4, filled, 16));
+            g.SetClip(new Rectangle(BarLeft, barY - 4, filled, 16));
             g.FillRectangle(path, glowRect);
             g.Clip = currentClip;
 
             // Leading edge of the fill
             using var edgePen = new Pen(Color.FromArgb(220, Cyan), 1f);
-            g.DrawLine(edgePen, barL + filled, barY, barL + filled, barY + BarH - 1);
+            g.DrawLine(edgePen, BarLeft + filled, barY, BarLeft + filled, barY + BarH - 1);
         }
 
 
