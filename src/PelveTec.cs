@@ -44,7 +44,7 @@ public sealed class LauncherForm : Form
 
     public LauncherForm()
     {
-        // 1. Set simple manual styles
+        // Borderless window
         FormBorderStyle = FormBorderStyle.None;
         Size = new Size(W, H);
         StartPosition = FormStartPosition.CenterScreen;
@@ -58,7 +58,7 @@ public sealed class LauncherForm : Form
         {
             _splash = Image.FromStream(stream);
         }
-        // 2. Glow animation timer (~60fps)
+        // Glow animation timer (~60fps)
         _glowTimer = new System.Windows.Forms.Timer { Interval = 16 };
         _glowTimer.Tick += (_, _) =>
         {
@@ -86,7 +86,7 @@ public sealed class LauncherForm : Form
         // Bottom overlay height
         int overlayH = 116;
 
-        // Bottom overlay capping 
+        // Bottom overlay
         using (var overlayBrush = new SolidBrush(OverlayBg))
             g.FillRectangle(overlayBrush, 0, H - overlayH, W, overlayH);
 
@@ -100,10 +100,8 @@ public sealed class LauncherForm : Form
         if (vText.Length > 0)
             using (var vBrush = new SolidBrush(Color.FromArgb(140, CyanDim)))
                 g.DrawString(vText, FontVersion, vBrush, new PointF(14, 32));
-        // ----X end of Bottom overlay -----
 
-
-        // Status text 
+        // Status text
         using var statusBrush = new SolidBrush(_hasError ? ErrorRed : TextPrimary);
         g.DrawString(_statusLine1, FontStatus, statusBrush, new PointF(BarLeft, StatusY));
         if (_statusLine2.Length > 0)
@@ -214,7 +212,7 @@ public sealed class LauncherForm : Form
 
             if (!needsUpdate && !needsInstall)
             {
-                SetStatus($"Up to date.", $"v{_installedVer}  ✓");
+                SetStatus("Up to date.", $"v{_installedVer}  ✓");
                 SetProgress(1f);
                 await Task.Delay(700);
                 Launch();
@@ -263,7 +261,7 @@ public sealed class LauncherForm : Form
             await Task.Run(() => UpdateManager.CleanCache());
 
             _installedVer = manifest.Version;
-            SetStatus($"Ready.", $"v{manifest.Version}  installed");
+            SetStatus("Ready.", $"v{manifest.Version}  installed");
             SetProgress(1f);
             await Task.Delay(600);
             Launch();
