@@ -93,8 +93,8 @@ public sealed class LauncherForm : Form
         using (var edgePen = new Pen(Color.FromArgb(60, 0, 229, 255), 1f))
             g.DrawLine(edgePen, 0, H - overlayH, W, H - overlayH);
         // Brand + version labels (top-left)
-        using (var dimBrush = new SolidBrush(Color.FromArgb(200, Cyan)))
-            g.DrawString("RallaNia  LightningLynk", FontTitle, dimBrush, new PointF(14, 12));
+        using (var titleBrush = new SolidBrush(Color.FromArgb(200, Cyan)))
+            g.DrawString("RallaNia  LightningLynk", FontTitle, titleBrush, new PointF(14, 12));
 
         string vText = _installedVer.Length > 0 ? $"v{_installedVer}" : "";
         if (vText.Length > 0)
@@ -137,7 +137,7 @@ public sealed class LauncherForm : Form
             int glowH = 14;
             var glowRect = new RectangleF(sweepX - glowW / 2f, barY - 3, glowW, glowH);
 
-            using var path = new System.Drawing.Drawing2D.PathGradientBrush(
+            using var glowBrush = new System.Drawing.Drawing2D.PathGradientBrush(
                 new PointF[]
                 {
                     new PointF(glowRect.Left,    glowRect.Top + glowH / 2f),
@@ -159,7 +159,7 @@ public sealed class LauncherForm : Form
             // Clip glow to the filled part of the bar
             var currentClip = g.Clip;
             g.SetClip(new Rectangle(BarLeft, barY - 4, filled, 16));
-            g.FillRectangle(path, glowRect);
+            g.FillRectangle(glowBrush, glowRect);
             g.Clip = currentClip;
 
             // Leading edge of the fill
