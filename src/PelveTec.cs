@@ -393,14 +393,15 @@ public static class UpdateManager
         IProgress<(long done, long total)> progress,
         CancellationToken ct = default)
     {
-        Directory.CreateDirectory(DownloadCache);
-
         // A manifest fetched over https hands on no package over plain http
-        if (new Uri(ManifestUrl).Scheme == Uri.UriSchemeHttps && new Uri(zipUrl).Scheme != Uri.UriSchemeHttps)
+        var zipUri = new Uri(zipUrl);
+        if (new Uri(ManifestUrl).Scheme == Uri.UriSchemeHttps && zipUri.Scheme != Uri.UriSchemeHttps)
             throw new InvalidOperationException($"Package address is not https: {zipUrl}");
 
+        Directory.CreateDirectory(DownloadCache);
+
         // File name taken from the URL path
-        string fileName = Path.GetFileName(new Uri(zipUrl).LocalPath);
+        string fileName = Path.GetFileName(zipUri.LocalPath);
         string localZip = Path.Combine(DownloadCache, fileName);
 
         using var response = await Http.GetAsync(zipUrl, HttpCompletionOption.ResponseHeadersRead, ct);
